@@ -88,4 +88,33 @@ namespace VeltaNo.StudioTool
         public ChangeBackup Backup;
         public ToolSettings Settings;
     }
+
+    public class AddedSourceChange
+    {
+        public string SceneId;
+        public string EntryId;
+        public string Orientation;
+        public Dictionary<string, object> Expected;
+        public bool CreatedOrientation;
+    }
+
+    public class SceneRow
+    {
+        public string Id;
+        public string Name;
+        public string Orientation;
+        public double Width;
+        public double Height;
+        /// <summary>
+        /// The add dialog's scene box shows this text.
+        /// </summary>
+        public override string ToString() { return Name; }
+    }
+
+    public class LiveSnapshot
+    {
+        public List<SourceRow> Rows;
+        public List<SceneRow> Scenes;
+        public string CurrentScene;
+    }
 }

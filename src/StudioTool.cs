@@ -69,8 +69,9 @@ namespace VeltaNo.StudioTool
         public static void Main(string[] args)
         {
             // The user's SID goes into both kernel object names so each Windows user gets a
-            // separate single-copy lock and show signal.
-            var sid = WindowsIdentity.GetCurrent().User.Value; bool owner;
+            // separate single-copy lock and show signal. Mono has no SID, so the user's name
+            // stands in there.
+            string sid; try { sid = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { sid = Environment.UserName; } bool owner;
             using (var mutex = new Mutex(false, @"Local\VeltaNo-StudioTool-" + sid, out owner))
             using (var show = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\VeltaNo-StudioTool-Show-" + sid))
             {

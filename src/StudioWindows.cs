@@ -116,4 +116,18 @@ public static class StudioWindows {
         return fixedCount + " nguồn đang 1080×1920; " + pending + " nguồn chờ scene/tải link." + (problems.Count>0 ? " " + problems[0] : "");
     }
 }
+public class WindowInfo { public IntPtr Handle; public int ProcessId; public long StartedTicks; public string Marker; }
+/// <summary>
+/// Retry limit for one window signature: at most 3 resize attempts, at least 10 seconds apart. A new
+/// signature starts over.
+/// </summary>
+public class WatchState {
+    private string signature; private int attempts; private DateTime last;
+    public void Reset() { signature = null; attempts = 0; }
+    public bool Ready(string signature, DateTime now) {
+        if (signature != this.signature) { this.signature = signature; attempts = 0; }
+        return attempts < 3 && (attempts == 0 || now - last >= TimeSpan.FromSeconds(10));
+    }
+    public void Attempt(DateTime now) { attempts++; last = now; }
+}
 }
