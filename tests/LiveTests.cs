@@ -9,19 +9,18 @@ using Xunit;
 
 namespace VeltaNo.StudioTool.Tests {
     /// <summary>
-    /// Installs the Studio stand-in where StudioControl.StartStudio looks, starts it afresh and
-    /// ends it by its process id afterwards.
+    /// Installs the Studio stand-in where StudioControl.StartStudio looks, starts it on a config
+    /// folder of its own and ends its process afterwards.
     /// </summary>
     public sealed class StudioStandIn : Scratch, IDisposable {
         public readonly int Port;
         public StudioStandIn() {
             var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "TikTok LIVE Studio"); Directory.CreateDirectory(dir);
             foreach (var file in new[] { "TikTok LIVE Studio.exe", "StudioStub.exe", "VeltaNo-Studio-1080.exe", "services.json" }) File.Copy(Path.Combine(Here, file), Path.Combine(dir, file), true);
-            File.Delete(StudioConfig.ConfigPath);
             Port = StudioControl.StartStudio();
             for (int i = 0; i < 120 && !StudioControl.PortReady(Port); i++) Thread.Sleep(250);
         }
-        public void Dispose() { foreach (var p in Process.GetProcessesByName("TikTok LIVE Studio")) using (var owned = Process.GetProcessById(p.Id)) { owned.Kill(); owned.WaitForExit(); } }
+        public void Dispose() { foreach (var p in Process.GetProcessesByName("TikTok LIVE Studio")) using (p) { p.Kill(); p.WaitForExit(); } }
     }
 
     /// <summary>
