@@ -33,12 +33,13 @@ namespace VeltaNo.StudioTool.Stubs {
             }
         }
         static string Text(Dictionary<string, object> request, string key) { return StudioConfig.Str(StudioConfig.Get(request, key)); }
+        static string UrlHash(object entry) { return StudioConfig.Hash(StudioConfig.Str(StudioConfig.Get(StudioConfig.Get(entry, "payload"), "url"))); }
         static Dictionary<string, object> Answer(Dictionary<string, object> request) {
             string path = StudioConfig.ConfigPath, text = File.ReadAllText(path), op = Text(request, "op"), sceneId = Text(request, "sceneId");
             var root = StudioConfig.Parse(text);
             if (op == "scan") {
                 var rows = StudioConfig.Scan(root);
-                foreach (var row in rows) row.UrlHash = StudioConfig.Hash(StudioConfig.Str(StudioConfig.Get(StudioConfig.Get(StudioConfig.Source(root, row.SceneId, row.EntryId), "payload"), "url")));
+                foreach (var row in rows) row.UrlHash = UrlHash(StudioConfig.Source(root, row.SceneId, row.EntryId));
                 return new Dictionary<string, object> { { "Rows", rows }, { "Scenes", StudioConfig.Scenes(root) }, { "CurrentScene", CurrentScene(root) } };
             }
             if (!Messages.ContainsKey(op)) throw new InvalidOperationException("Studio không hỗ trợ lệnh: " + op);
@@ -47,9 +48,9 @@ namespace VeltaNo.StudioTool.Stubs {
             else {
                 var keys = new List<string>();
                 foreach (var source in (StudioConfig.Get(request, "sources") as IEnumerable ?? new object[0])) {
-                    var entry = StudioConfig.Source(root, sceneId, StudioConfig.Str(StudioConfig.Get(source, "EntryId")));
-                    if (entry == null || StudioConfig.Hash(StudioConfig.Str(StudioConfig.Get(StudioConfig.Get(entry, "payload"), "url"))) != StudioConfig.Str(StudioConfig.Get(source, "UrlHash"))) throw new InvalidOperationException("Nguồn đã đổi hoặc không còn trong scene. Tải lại danh sách.");
-                    keys.Add(new SourceRow { SceneId = sceneId, EntryId = StudioConfig.Str(StudioConfig.Get(source, "EntryId")) }.Key);
+                    var row = new SourceRow { SceneId = sceneId, EntryId = StudioConfig.Str(StudioConfig.Get(source, "EntryId")) }; var entry = StudioConfig.Source(root, sceneId, row.EntryId);
+                    if (entry == null || UrlHash(entry) != StudioConfig.Str(StudioConfig.Get(source, "UrlHash"))) throw new InvalidOperationException("Nguồn đã đổi hoặc không còn trong scene. Tải lại danh sách.");
+                    keys.Add(row.Key);
                 }
                 plan = op == "resolution" ? StudioConfig.Prepare(text, keys, true.Equals(StudioConfig.Get(request, "fit")), null, path)
                     : op == "fullscreen" ? StudioConfig.PrepareFullscreen(text, keys, null, path)

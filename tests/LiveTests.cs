@@ -38,8 +38,9 @@ namespace VeltaNo.StudioTool.Tests {
             var row = Scan().Rows.Single(r => r.EntryId == "overlay-1");
             var reply = Send(op, r => { r["sceneId"] = "scene-doc"; r["sources"] = new[] { new { row.EntryId, UrlHash = urlHash ?? row.UrlHash } }; r["fit"] = true; });
             Assert.StartsWith("Studio đã", StudioConfig.Str(StudioConfig.Get(reply, "message")));
-            return StudioConfig.Serializer().Deserialize<List<SourceRef>>(StudioConfig.Json(StudioConfig.Get(reply, "refs")));
+            return Refs(reply);
         }
+        static List<SourceRef> Refs(Dictionary<string, object> reply) { return StudioConfig.Serializer().Deserialize<List<SourceRef>>(StudioConfig.Json(StudioConfig.Get(reply, "refs"))); }
         static Dictionary<string, object> Overlay() { return Entry(StudioConfig.ConfigPath, "scene-doc", "overlay-1"); }
 
         [Fact]
@@ -61,7 +62,7 @@ namespace VeltaNo.StudioTool.Tests {
         [Fact]
         public void AddPutsTheLinkIntoTheCurrentScene() {
             var reply = Send("add", r => { r["sceneId"] = "scene-doc"; r["name"] = "Trực tiếp " + Guid.NewGuid().ToString("N"); r["url"] = "https://veltano.online/overlay/live"; r["visible"] = true; r["audio"] = false; });
-            var added = StudioConfig.Serializer().Deserialize<List<SourceRef>>(StudioConfig.Json(StudioConfig.Get(reply, "refs"))).Single();
+            var added = Refs(reply).Single();
             Assert.Equal("https://veltano.online/overlay/live?dhz_studio_source=" + added.Marker, StudioConfig.Str(At(Entry(StudioConfig.ConfigPath, "scene-doc", added.EntryId), "payload.url")));
             Assert.Contains(Scan().Rows, r => r.EntryId == added.EntryId && r.Marker == added.Marker);
         }

@@ -41,7 +41,7 @@ namespace VeltaNo.StudioTool.Tests {
             Assert.Throws<InvalidDataException>(() => StudioConfig.Restore(plan.Json, backup, Config()));
             Func<string, object, string> refusedAfter = (field, value) => {
                 var root = StudioConfig.Parse(plan.Json); var dotted = "SourceService.state.sceneSource.scene-doc.data.overlay-1." + field; var last = dotted.LastIndexOf('.');
-                if (value == null) StudioConfig.Obj(At(root, dotted.Substring(0, last))).Remove(dotted.Substring(last + 1)); else StudioConfig.Obj(At(root, dotted.Substring(0, last)))[dotted.Substring(last + 1)] = value;
+                StudioConfig.Obj(At(root, dotted.Substring(0, last)))[dotted.Substring(last + 1)] = value;
                 return Assert.Throws<InvalidOperationException>(() => StudioConfig.Restore(StudioConfig.Json(root), backup, path)).Message;
             };
             Assert.Contains("chỉnh sau khi dùng tool", refusedAfter("transform.scaleX", 2));
