@@ -52,14 +52,15 @@ public class MainForm : Form {
  /// failure may have happened after Studio acted, so the user is told to reload instead of
  /// repeating an add.
  /// </summary>
- async void RunLive(Func<Task> action){if(busy)return;busy=true;grid.Enabled=false;status.Text="Đang trao đổi trực tiếp với Studio…";try{await action();}catch(Exception ex){status.Text=ex is InvalidOperationException||ex is InvalidDataException?ex.Message:"Chưa xác nhận được kết quả. Tải lại danh sách trước khi thử lại; không tự thêm nguồn lần nữa.";MessageBox.Show(this,status.Text,"VeltaNo",MessageBoxButtons.OK,MessageBoxIcon.Information);}finally{busy=false;grid.Enabled=true;}}
+ async void RunLive(Func<Task> action){if(busy)return;busy=true;grid.Enabled=watch.Enabled=startup.Enabled=false;status.Text="Đang trao đổi trực tiếp với Studio…";try{await action();}catch(Exception ex){status.Text=ex is InvalidOperationException||ex is InvalidDataException?ex.Message:"Chưa xác nhận được kết quả. Tải lại danh sách trước khi thử lại; không tự thêm nguồn lần nữa.";MessageBox.Show(this,status.Text,"VeltaNo",MessageBoxButtons.OK,MessageBoxIcon.Information);}finally{busy=false;grid.Enabled=watch.Enabled=startup.Enabled=true;}}
  /// <summary>
  /// When Studio is not running, it is started through StartStudio and the returned port is saved.
  /// When it is running but the port does not answer, it was opened without the control channel, and
  /// this refuses rather than closing it. The loop then waits up to 60 × 500 ms = 30 seconds for the
- /// port.
+ /// port. Direct is set only once the port answers, so a failed connect leaves later actions in
+ /// file mode.
  /// </summary>
- async Task ConnectStudio(){if(!StudioConfig.StudioRunning()){settings.ControlPort=StudioControl.StartStudio();StudioConfig.SaveSettings(settings);}else if(!StudioControl.PortReady(settings.ControlPort))throw new InvalidOperationException("Studio đang mở theo cách cũ hoặc có quyền cao hơn. Nếu chưa bật điều khiển: thoát lúc chưa LIVE rồi mở bằng nút này. Nếu Studio chạy Admin: dùng Quyền quản trị trên tool.");for(int i=0;i<60&&!StudioControl.PortReady(settings.ControlPort);i++)await Task.Delay(500);direct=true;await ReloadLive();}
+ async Task ConnectStudio(){direct=false;if(!StudioConfig.StudioRunning()){settings.ControlPort=StudioControl.StartStudio();StudioConfig.SaveSettings(settings);}else if(!StudioControl.PortReady(settings.ControlPort))throw new InvalidOperationException("Studio đang mở theo cách cũ hoặc có quyền cao hơn. Nếu chưa bật điều khiển: thoát lúc chưa LIVE rồi mở bằng nút này. Nếu Studio chạy Admin: dùng Quyền quản trị trên tool.");for(int i=0;i<60&&!StudioControl.PortReady(settings.ControlPort);i++)await Task.Delay(500);if(!StudioControl.PortReady(settings.ControlPort))throw new InvalidOperationException("Studio chưa mở kênh điều khiển sau 30 giây. Đợi Studio mở xong rồi bấm kết nối lại.");direct=true;await ReloadLive();}
  /// <summary>
  /// Each request gets a fresh jobId in the form of a 32-digit hex GUID with no dashes.
  /// </summary>
